@@ -40,7 +40,7 @@ namespace MelvaVia
         /// </summary>
         private static readonly HttpClient Http = CreateHttp();
 
-        private static HttpClient CreateHttp()
+        internal static HttpClient CreateHttp()
         {
             var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("MelvaVia/" + Bridge.Version);

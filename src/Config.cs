@@ -85,7 +85,7 @@ namespace MelvaVia
         /// <summary>
         /// Any theme other than a, g or h falls back to s.
         /// </summary>
-        public string Theme { get { string t = DefaultTheme; return t == "a" || t == "g" || t == "h" ? t : "s"; } }
+        public string Theme { get { string t = Prefs.Get("lanceur", "apparence", DefaultTheme); return t == "a" || t == "g" || t == "h" ? t : "s"; } }
         public string Region
         {
             get

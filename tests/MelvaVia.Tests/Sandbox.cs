@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -30,6 +34,8 @@ namespace MelvaVia.Tests
             if (File.Exists(Path.Combine(MelvaVia.Config.AppDataDir, "launcher.ini"))) File.Delete(Path.Combine(MelvaVia.Config.AppDataDir, "launcher.ini"));
         }
 
+        public void AddIni(string text) { File.AppendAllText(Path.Combine(ExeDir, "MelvaVia.ini"), text); }
+
         public MelvaVia.Config Config() { return new MelvaVia.Config(ExeDir, null); }
 
         public string Write(string relative, string text)
@@ -44,6 +50,50 @@ namespace MelvaVia.Tests
         public void AddGame()
         {
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BrisaVioRO.exe"), Path.Combine(ClientDir, "BrisaVioRO.exe"));
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>Starts the server stand-in on a free port, publishing `published` under /maj/.</summary>
+        public static Stubs.Serveur Server(string published, params string[] options)
+        {
+            var o = new Dictionary<string, string> { ["port"] = FreePort().ToString(), ["maj"] = published };
+            for (int i = 0; i + 1 < options.Length; i += 2) o[options[i]] = options[i + 1];
+            var server = new Stubs.Serveur(o);
+            server.Start();
+            return server;
+        }
+
+        /// <summary>A folder of files, each given as its path and text.</summary>
+        public string Folder(string name, params string[] files)
+        {
+            string dir = Path.Combine(Root, name);
+            for (int i = 0; i + 1 < files.Length; i += 2)
+            {
+                string p = Path.Combine(dir, files[i]);
+                Directory.CreateDirectory(Path.GetDirectoryName(p));
+                File.WriteAllText(p, files[i + 1]);
+            }
+            return dir;
+        }
+
+        /// <summary>Runs a copy of MelvaVia.exe from the launcher folder; returns its exit code.</summary>
+        public int RunLauncher(string args)
+        {
+            string exe = Path.Combine(ExeDir, "MelvaVia.exe");
+            if (!File.Exists(exe)) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelvaVia.exe"), exe);
+            using (var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, WorkingDirectory = ExeDir }))
+            {
+                if (!p.WaitForExit(60000)) { p.Kill(); return -1; }
+                return p.ExitCode;
+            }
         }
 
         /// <summary>Waits for the game stand-in to record a start.</summary>

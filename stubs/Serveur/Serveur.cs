@@ -17,6 +17,7 @@ namespace Stubs
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, string> options;
         private readonly Maj maj;
+        private readonly Auth auth;
         internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         public int Port { get; }
 
@@ -26,6 +27,7 @@ namespace Stubs
             Port = int.Parse(Option("port", "8470"));
             string here = AppDomain.CurrentDomain.BaseDirectory;
             maj = new Maj(Option("maj", Path.Combine(here, "publie")), Option("hd", "data/hd/"), Option("std", "data/std/"), Path.Combine(here, "cle-privee.xml"));
+            auth = new Auth(Option("comptes", Path.Combine(here, "comptes.json")));
             listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
         }
 
@@ -51,6 +53,7 @@ namespace Stubs
             try
             {
                 if (path.StartsWith("/maj/")) maj.Serve(c, Uri.UnescapeDataString(path.Substring(5)));
+                else if (path.StartsWith("/auth/")) auth.Serve(c, path.Substring(6));
                 else if (path == "/launcher/feed.php") Send(c, 200, File.ReadAllBytes(Option("flux", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "flux.json"))), "application/json");
                 else Send(c, 404, Encoding.UTF8.GetBytes("introuvable"), "text/plain");
             }

@@ -31,7 +31,8 @@ namespace MelvaVia.Tests
             Directory.CreateDirectory(ExeDir);
             Directory.CreateDirectory(ClientDir);
             File.WriteAllText(Path.Combine(ExeDir, "MelvaVia.ini"), "[client]\r\ndossier=" + ClientDir + "\r\n" + ini);
-            if (File.Exists(Path.Combine(MelvaVia.Config.AppDataDir, "launcher.ini"))) File.Delete(Path.Combine(MelvaVia.Config.AppDataDir, "launcher.ini"));
+            foreach (string f in new[] { "launcher.ini", "comptes.dat" })
+                if (File.Exists(Path.Combine(MelvaVia.Config.AppDataDir, f))) File.Delete(Path.Combine(MelvaVia.Config.AppDataDir, f));
         }
 
         public void AddIni(string text) { File.AppendAllText(Path.Combine(ExeDir, "MelvaVia.ini"), text); }

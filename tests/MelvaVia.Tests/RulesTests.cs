@@ -66,6 +66,21 @@ namespace MelvaVia.Tests
         }
 
         [Fact]
+        public void EveryThemePageAndWhatItLoadsIsEmbedded()
+        {
+            var asm = typeof(Config).Assembly;
+            foreach (string theme in new[] { "s", "a", "g", "h" })
+                using (var page = asm.GetManifestResourceStream("ui/" + theme + ".html"))
+                {
+                    Assert.NotNull(page);
+                    foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(new StreamReader(page).ReadToEnd(), "(?:src|href)=\"([^\"]+)\""))
+                        Assert.NotNull(asm.GetManifestResourceStream("ui/" + m.Groups[1].Value));
+                }
+            Assert.NotNull(asm.GetManifestResourceStream("lib/Microsoft.Web.WebView2.Core.dll"));
+            Assert.NotNull(asm.GetManifestResourceStream("lib/WebView2Loader.dll"));
+        }
+
+        [Fact]
         public void FeedKeepsFiveNewsAndOnlySiteLinks()
         {
             var cfg = new Sandbox().Config();

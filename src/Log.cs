@@ -8,21 +8,22 @@ namespace MelvaVia
     public static class Log
     {
         private static readonly object gate = new object();
-        private static string path;
+        private static readonly string path = Path.Combine(Config.LocalDataDir, "launcher.log");
 
+        /// <summary>Crée le dossier ; au-delà de 1 Mo, le journal devient launcher.log.old et repart de zéro.</summary>
         public static void Init()
         {
             try
             {
-                Directory.CreateDirectory(Config.LocalDataDir);
-                string file = Path.Combine(Config.LocalDataDir, "launcher.log");
-                // Au-delà de 1 Mo, le journal repart de zéro et l'ancien devient launcher.log.old.
-                if (File.Exists(file) && new FileInfo(file).Length > 1024 * 1024)
+                lock (gate)
                 {
-                    if (File.Exists(file + ".old")) File.Delete(file + ".old");
-                    File.Move(file, file + ".old");
+                    Directory.CreateDirectory(Config.LocalDataDir);
+                    if (File.Exists(path) && new FileInfo(path).Length > 1024 * 1024)
+                    {
+                        if (File.Exists(path + ".old")) File.Delete(path + ".old");
+                        File.Move(path, path + ".old");
+                    }
                 }
-                lock (gate) path = file;
             }
             catch (Exception) { }
         }
@@ -32,10 +33,7 @@ namespace MelvaVia
             try
             {
                 lock (gate)
-                {
-                    if (path == null) return;
                     File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message + Environment.NewLine, new UTF8Encoding(false));
-                }
             }
             catch (Exception) { }
         }

@@ -96,7 +96,7 @@ namespace MelvaVia.Tests
             var box = new Sandbox();
             var rsa = new RSACryptoServiceProvider();
             rsa.FromXmlString(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cle-privee.xml")));
-            long huge = Installer.FreeSpace(box.ClientDir) + 1;
+            long huge = Installer.FreeSpace(box.ClientDir) + (1L << 40);
             byte[] manifest = Encoding.UTF8.GetBytes("{\"version\":\"1\",\"fichiers\":[{\"chemin\":\"data/gros.grf\",\"taille\":" + huge + ",\"sha256\":\"00\"}]}");
             var served = new Dictionary<string, byte[]> { ["/maj/manifest.json"] = manifest, ["/maj/manifest.sig"] = Encoding.ASCII.GetBytes(Convert.ToBase64String(rsa.SignData(manifest, "SHA256"))) };
             int port = Sandbox.FreePort();

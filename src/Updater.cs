@@ -202,8 +202,7 @@ namespace MelvaVia
                 File.Delete(part);
                 throw new UpdateException("u_hash");
             }
-            if (File.Exists(target)) File.Delete(target);
-            File.Move(part, target);
+            MoveOver(part, target);
         }
 
         // ------------------------------------------------------- état local
@@ -216,6 +215,15 @@ namespace MelvaVia
         }
 
         private string LocalPath(string path) { return Path.Combine(Dir, path.Replace('/', Path.DirectorySeparatorChar)); }
+        private string StagedPath(string path) { return Path.Combine(StagingDir, path.Replace('/', Path.DirectorySeparatorChar)); }
+
+        /// <summary>Met un fichier à la place d'un autre (dossier créé, ancien fichier retiré).</summary>
+        private static void MoveOver(string from, string to)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            if (File.Exists(to)) File.Delete(to);
+            File.Move(from, to);
+        }
 
         private Dictionary<string, string> ReadRecords(string file)
         {
@@ -235,8 +243,7 @@ namespace MelvaVia
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file + ".tmp", json.Serialize(new Dictionary<string, object> { ["version"] = Version, ["fichiers"] = records }));
-            if (File.Exists(file)) File.Delete(file);
-            File.Move(file + ".tmp", file);
+            MoveOver(file + ".tmp", file);
         }
 
         /// <summary>À jour : présent à la bonne taille, et le bon sha256 (le sien en réparation,
@@ -253,7 +260,7 @@ namespace MelvaVia
 
         private bool Staged(Entry e)
         {
-            string p = Path.Combine(StagingDir, e.Path.Replace('/', Path.DirectorySeparatorChar));
+            string p = StagedPath(e.Path);
             return File.Exists(p) && new FileInfo(p).Length == e.Size && Hash(p) == e.Sha;
         }
 
@@ -304,7 +311,7 @@ namespace MelvaVia
             {
                 ct.ThrowIfCancellationRequested();
                 if (!staged.Contains(e.Path))
-                    await DownloadAsync(e.Path, e.Size, e.Sha, Path.Combine(StagingDir, e.Path.Replace('/', Path.DirectorySeparatorChar)), n =>
+                    await DownloadAsync(e.Path, e.Size, e.Sha, StagedPath(e.Path), n =>
                     {
                         done += n;
                         report(new UpdateProgress { Phase = "dl", Percent = need == 0 ? 100 : 100.0 * done / need, Detail = e.Path });
@@ -321,7 +328,7 @@ namespace MelvaVia
                 report(new UpdateProgress { Phase = "apply", Percent = 100, Detail = "" });
                 if (client.IsRunning()) throw new UpdateException("t_running");
                 // Rien d'autre que ce qui vient d'être vérifié ne passe de _maj/ au client.
-                var keep = new HashSet<string>(fetch.Select(e => Path.Combine(StagingDir, e.Path.Replace('/', Path.DirectorySeparatorChar))));
+                var keep = new HashSet<string>(fetch.Select(e => StagedPath(e.Path)));
                 foreach (string f in Directory.Exists(StagingDir) ? Directory.GetFiles(StagingDir, "*", SearchOption.AllDirectories) : new string[0])
                     if (!keep.Contains(f)) File.Delete(f);
                 WriteState(Path.Combine(StagingDir, State), records);
@@ -360,16 +367,13 @@ namespace MelvaVia
             foreach (Entry e in fetch)
             {
                 ct.ThrowIfCancellationRequested();
-                string staged = Path.Combine(StagingDir, e.Path.Replace('/', Path.DirectorySeparatorChar));
+                string staged = StagedPath(e.Path);
                 await DownloadAsync(e.Path, e.Size, e.Sha, staged, n =>
                 {
                     done += n;
                     report(new UpdateProgress { Phase = "dl", Percent = 100.0 * done / need, Detail = e.Path });
                 }, ct).ConfigureAwait(false);
-                string target = LocalPath(e.Path);
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                if (File.Exists(target)) File.Delete(target);
-                File.Move(staged, target);
+                MoveOver(staged, LocalPath(e.Path));
                 records[e.Path] = e.Sha;
                 WriteState(state, records);
             }
@@ -410,22 +414,14 @@ namespace MelvaVia
             foreach (string f in Directory.GetFiles(staging, "*", SearchOption.AllDirectories))
             {
                 if (f == marker || f == state || f.EndsWith(".part")) continue;
-                string target = Path.Combine(dir, f.Substring(staging.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                if (File.Exists(target)) File.Delete(target);
-                File.Move(f, target);
+                MoveOver(f, Path.Combine(dir, f.Substring(staging.Length + 1)));
             }
             foreach (string gone in File.ReadAllLines(marker))
             {
                 string p = Path.Combine(dir, gone.Replace('/', Path.DirectorySeparatorChar));
                 if (gone.Length > 0 && File.Exists(p)) File.Delete(p);
             }
-            if (File.Exists(state))
-            {
-                string target = Path.Combine(dir, State);
-                if (File.Exists(target)) File.Delete(target);
-                File.Move(state, target);
-            }
+            if (File.Exists(state)) MoveOver(state, Path.Combine(dir, State));
             Directory.Delete(staging, true);
         }
 

@@ -73,7 +73,7 @@ namespace MelvaVia
             try
             {
                 string d = Normalize(dir);
-                while (!Directory.Exists(d)) d = Path.GetDirectoryName(d);
+                while (d != null && !Directory.Exists(d)) d = Path.GetDirectoryName(d);
                 return new DriveInfo(Path.GetPathRoot(d)).AvailableFreeSpace;
             }
             catch (Exception) { return -1; }
@@ -99,12 +99,12 @@ namespace MelvaVia
             catch (Exception e) { return e.Message; }
         }
 
-        /// <summary>Copie le lanceur (et son MelvaVia.ini) dans dir ; rend le chemin du nouvel exe.</summary>
+        /// <summary>Copie le lanceur, sous le nom MelvaVia.exe, et son MelvaVia.ini dans dir ; rend le chemin du nouvel exe.</summary>
         public static string CopySelf(string dir)
         {
             Directory.CreateDirectory(dir);
             string exe = Application.ExecutablePath;
-            string target = Path.Combine(dir, Path.GetFileName(exe));
+            string target = Path.Combine(dir, "MelvaVia.exe");
             File.Copy(exe, target, true);
             string ini = Path.Combine(Path.GetDirectoryName(exe), "MelvaVia.ini");
             if (File.Exists(ini)) File.Copy(ini, Path.Combine(dir, "MelvaVia.ini"), true);

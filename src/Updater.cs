@@ -52,6 +52,7 @@ namespace MelvaVia
         private readonly JavaScriptSerializer json = new JavaScriptSerializer();
         private List<Entry> files;
         private bool useMirror;
+        private bool repairing;     // la passe HD qui suit une réparation vérifie aussi les sha256
 
         public Updater(Config cfg, Client client)
         {
@@ -284,8 +285,17 @@ namespace MelvaVia
             return true;
         }
 
+        /// <summary>Place libre du disque du client : u_space (Go, une décimale) quand elle manque.</summary>
+        private void CheckSpace(long need)
+        {
+            long free = Installer.FreeSpace(Dir);
+            if (free >= 0 && free < need)
+                throw new UpdateException("u_space", new Dictionary<string, object> { ["need"] = Math.Round(need / 1e9, 1), ["free"] = Math.Round(free / 1e9, 1) });
+        }
+
         public async Task RunAsync(bool repair, Action<UpdateProgress> report, CancellationToken ct)
         {
+            repairing = repair;
             Language = client.GetLanguage() ?? Lang.FromWindows();
             Dictionary<string, object> m = await ManifestAsync(ct).ConfigureAwait(false);
             OnManifest?.Invoke(Info());
@@ -302,9 +312,7 @@ namespace MelvaVia
             }
             var staged = new HashSet<string>(fetch.Where(Staged).Select(e => e.Path));
             long need = fetch.Where(e => !staged.Contains(e.Path)).Sum(e => e.Size);
-            long free = Installer.FreeSpace(Dir);
-            if (free >= 0 && free < need)
-                throw new UpdateException("u_space", new Dictionary<string, object> { ["need"] = Math.Round(need / 1e9, 1), ["free"] = Math.Round(free / 1e9, 1) });
+            CheckSpace(need);
 
             long done = 0;
             foreach (Entry e in fetch)
@@ -337,7 +345,7 @@ namespace MelvaVia
             }
             else WriteState(Path.Combine(Dir, State), records);
 
-            HasBackground = kind == "hd" ? Hd.Any(e => !UpToDate(e, records, false)) : Hd.Any(e => File.Exists(LocalPath(e.Path)));
+            HasBackground = kind == "hd" ? Hd.Any(e => !UpToDate(e, records, repair)) : Hd.Any(e => File.Exists(LocalPath(e.Path)));
             Log.Write("Mise à jour " + Version + " : " + fetch.Count + " fichiers reçus, " + delete.Count + " retirés");
         }
 
@@ -360,10 +368,12 @@ namespace MelvaVia
                     records.Remove(e.Path);
                 }
                 WriteState(state, records);
+                ClearStaging();
                 return;
             }
-            var fetch = Hd.Where(e => !UpToDate(e, records, false)).ToList();
+            var fetch = Hd.Where(e => !UpToDate(e, records, repairing)).ToList();
             long need = fetch.Sum(e => e.Size), done = 0;
+            CheckSpace(need);
             foreach (Entry e in fetch)
             {
                 ct.ThrowIfCancellationRequested();
@@ -377,6 +387,12 @@ namespace MelvaVia
                 records[e.Path] = e.Sha;
                 WriteState(state, records);
             }
+            ClearStaging();
+        }
+
+        /// <summary>Vide _maj/ (restes .part compris) quand aucune mise en place n'y attend.</summary>
+        private void ClearStaging()
+        {
             if (Directory.Exists(StagingDir) && !File.Exists(Path.Combine(StagingDir, Marker))) Directory.Delete(StagingDir, true);
         }
 
@@ -425,19 +441,15 @@ namespace MelvaVia
             Directory.Delete(staging, true);
         }
 
-        /// <summary>Restes d'un remplacement du lanceur (*.old, *.new) ; un fichier verrouillé attend le prochain passage.</summary>
+        /// <summary>Restes d'un remplacement du lanceur (&lt;exe&gt;.old, &lt;exe&gt;.new), rien d'autre ;
+        /// un fichier verrouillé attend le prochain passage.</summary>
         public static void CleanLeftovers(string exeDir)
         {
-            foreach (string pattern in new[] { "*.old", "*.new" })
+            string exe = Path.Combine(exeDir, Path.GetFileName(Assembly.GetExecutingAssembly().Location));
+            foreach (string f in new[] { exe + ".old", exe + ".new" })
             {
-                string[] files;
-                try { files = Directory.GetFiles(exeDir, pattern); }
-                catch (Exception) { return; }
-                foreach (string f in files)
-                {
-                    try { File.Delete(f); }
-                    catch (Exception) { }
-                }
+                try { File.Delete(f); }
+                catch (Exception) { }
             }
         }
     }

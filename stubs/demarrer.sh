@@ -17,7 +17,7 @@ echo "textures HD" > out/publie/data/hd/textures.grf
 echo "messages" > out/publie/System/lang/en/msgstringtable.txt
 echo "messages en francais" > out/publie/System/lang/fr/msgstringtable.txt
 if ! (exec 3<>/dev/tcp/127.0.0.1/8470) 2>/dev/null; then
-  mono out/serveur/Serveur.exe --port 8470 --maj out/publie --hd data/hd/ > out/serveur.log 2>&1 &
+  mono out/serveur/Serveur.exe --port 8470 --maj out/publie --hd data/hd/ --sessions out/sessions.json > out/serveur.log 2>&1 &
   server=$!
   trap 'kill $server' EXIT
   for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/8470) 2>/dev/null && break; sleep 0.2; done

@@ -1,6 +1,7 @@
 // Stand-in for the sign-in server (/auth/): accounts from a small JSON file (nom, mot_de_passe,
 // votes, steam, discord), random sessions and launch tokens, sign-in through the browser with a
-// 6-character code, provider link and unlink, and a pause after repeated failures.
+// 6-character code, provider link and unlink, and a pause after repeated failures. Sessions are
+// kept in a small file when one is given, so that they survive a restart.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,11 +21,21 @@ namespace Stubs
         private readonly Dictionary<string, Attempt> attempts = new Dictionary<string, Attempt>();      // empreinte de l'état → tentative
         private readonly Dictionary<string, List<DateTime>> failures = new Dictionary<string, List<DateTime>>();
         private readonly RandomNumberGenerator rng = RandomNumberGenerator.Create();
+        private readonly string sessionsFile;
 
-        public Auth(string accountsFile)
+        public Auth(string accountsFile, string sessionsFile)
         {
             var file = (Dictionary<string, object>)Serveur.Json.DeserializeObject(File.ReadAllText(accountsFile));
             foreach (object a in (object[])file["comptes"]) accounts.Add((Dictionary<string, object>)a);
+            this.sessionsFile = sessionsFile;
+            if (sessionsFile != null && File.Exists(sessionsFile))
+                foreach (var s in (Dictionary<string, object>)Serveur.Json.DeserializeObject(File.ReadAllText(sessionsFile)))
+                    sessions[s.Key] = (string)s.Value;
+        }
+
+        private void SaveSessions()
+        {
+            if (sessionsFile != null) File.WriteAllText(sessionsFile, Serveur.Json.Serialize(sessions));
         }
 
         private string Random(int bytes)
@@ -56,6 +67,7 @@ namespace Stubs
         {
             string session = Random(32);
             sessions[session] = (string)a["nom"];
+            SaveSessions();
             return new Dictionary<string, object> { ["jeton_session"] = session, ["jeton_lancement"] = "~" + Random(16), ["compte"] = Profile(a) };
         }
 
@@ -126,6 +138,7 @@ namespace Stubs
                 case "logout.php":
                     foreach (string s in sessions.Where(e => e.Key == Text("jeton_session") || (Text("partout") == "True" && e.Value == name)).Select(e => e.Key).ToList())
                         sessions.Remove(s);
+                    SaveSessions();
                     return new Dictionary<string, object>();
                 case "lier.php":
                     if (provider != "steam" && provider != "discord") { status = 400; return Error("fournisseur"); }

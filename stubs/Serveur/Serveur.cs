@@ -1,7 +1,7 @@
 // Stand-in for the servers the launcher talks to, which cannot be had here: one HTTP server on
 // 127.0.0.1 with the update server (/maj/), the sign-in server (/auth/) and the site's feed
 // (/launcher/feed.php). Its TCP port also answers the launcher's ping.
-//   mono Serveur.exe --port 8470 --maj DOSSIER [--hd data/hd/] [--std data/std/] [--comptes comptes.json] [--flux flux.json]
+//   mono Serveur.exe --port 8470 --maj DOSSIER [--hd data/hd/] [--std data/std/] [--comptes comptes.json] [--sessions sessions.json] [--flux flux.json]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,7 +27,7 @@ namespace Stubs
             Port = int.Parse(Option("port", "8470"));
             string here = AppDomain.CurrentDomain.BaseDirectory;
             maj = new Maj(Option("maj", Path.Combine(here, "publie")), Option("hd", "data/hd/"), Option("std", "data/std/"), Path.Combine(here, "cle-privee.xml"));
-            auth = new Auth(Option("comptes", Path.Combine(here, "comptes.json")));
+            auth = new Auth(Option("comptes", Path.Combine(here, "comptes.json")), Option("sessions", null));
             listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
         }
 

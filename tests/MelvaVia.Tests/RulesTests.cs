@@ -36,6 +36,8 @@ namespace MelvaVia.Tests
             Assert.False(Installer.IsProtected(old));
             Assert.Equal(Installer.SuggestedDir(), Installer.MigrationDir(old, Path.Combine(old, "x")));
             Assert.Equal(Installer.SuggestedDir() + " (nouveau)", Installer.MigrationDir(Installer.SuggestedDir(), null));
+            Assert.Equal(Path.Combine(old, "MelvaVia.exe"), Installer.CopySelf(old));
+            Assert.True(File.Exists(Path.Combine(old, "MelvaVia.exe")));
         }
 
         [Fact]

@@ -87,6 +87,10 @@ namespace MelvaVia.Tests
                 Assert.Equal(new Version(9, 9, 9, 0), AssemblyName.GetAssemblyName(Path.Combine(box.ExeDir, "MelvaVia.exe")).Version);
                 Assert.True(File.Exists(Path.Combine(box.ExeDir, "MelvaVia.exe.old")));
                 Assert.False(File.Exists(Path.Combine(box.ClientDir, "BrisaVioRO.exe")));
+                File.WriteAllText(Path.Combine(box.ExeDir, "notes.old"), "");
+                Updater.CleanLeftovers(box.ExeDir);
+                Assert.False(File.Exists(Path.Combine(box.ExeDir, "MelvaVia.exe.old")));
+                Assert.True(File.Exists(Path.Combine(box.ExeDir, "notes.old")));
             }
         }
 
@@ -97,7 +101,8 @@ namespace MelvaVia.Tests
             var rsa = new RSACryptoServiceProvider();
             rsa.FromXmlString(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cle-privee.xml")));
             long huge = Installer.FreeSpace(box.ClientDir) + (1L << 40);
-            byte[] manifest = Encoding.UTF8.GetBytes("{\"version\":\"1\",\"fichiers\":[{\"chemin\":\"data/gros.grf\",\"taille\":" + huge + ",\"sha256\":\"00\"}]}");
+            byte[] manifest = Encoding.UTF8.GetBytes("{\"version\":\"1\",\"fichiers\":[{\"chemin\":\"data/gros.grf\",\"taille\":" + huge + ",\"sha256\":\"00\"},"
+                + "{\"chemin\":\"data/hd/gros.grf\",\"taille\":" + huge + ",\"sha256\":\"00\",\"groupe\":\"hd\"}]}");
             var served = new Dictionary<string, byte[]> { ["/maj/manifest.json"] = manifest, ["/maj/manifest.sig"] = Encoding.ASCII.GetBytes(Convert.ToBase64String(rsa.SignData(manifest, "SHA256"))) };
             int port = Sandbox.FreePort();
             using (var listener = new HttpListener())
@@ -118,6 +123,8 @@ namespace MelvaVia.Tests
                 box.AddIni("[site]\r\nmaj=http://127.0.0.1:" + port + "/maj/\r\n");
                 var cfg = box.Config();
                 Assert.Equal("u_space", Key(() => Run(cfg)));
+                cfg.Prefs.Set("affichage", "pack_hd", "1");
+                Assert.Equal("u_space", Key(() => new Updater(cfg, new Client(cfg)).RunBackgroundAsync(_ => { }, CancellationToken.None).GetAwaiter().GetResult()));
                 manifest[manifest.Length - 3] = (byte)'1';
                 Assert.Equal("u_sig", Key(() => Run(cfg)));
                 listener.Stop();
@@ -138,21 +145,34 @@ namespace MelvaVia.Tests
             }
         }
 
+        /// <summary>An update followed, as Bridge does, by its background pass when it has one.</summary>
+        private static Updater RunWithBackground(Config cfg, bool repair)
+        {
+            var up = new Updater(cfg, new Client(cfg));
+            up.RunAsync(repair, _ => { }, CancellationToken.None).Wait();
+            if (up.HasBackground) up.RunBackgroundAsync(_ => { }, CancellationToken.None).Wait();
+            return up;
+        }
+
         [Fact]
-        public void RepairFetchesASameSizeCorruptedFileThatANormalRunKeeps()
+        public void RepairFetchesSameSizeCorruptedFilesThatANormalRunKeepsHdIncluded()
         {
             var box = new Sandbox();
             using (var server = Sandbox.Server(Publish(box)))
             {
                 box.AddIni("[site]\r\nmaj=" + Url(server) + "\r\n");
                 var cfg = box.Config();
-                Run(cfg);
-                string a = Path.Combine(box.ClientDir, "data", "a.grf");
+                cfg.Prefs.Set("affichage", "pack_hd", "1");
+                RunWithBackground(cfg, false);
+                string a = Path.Combine(box.ClientDir, "data", "a.grf"), c = Path.Combine(box.ClientDir, "data", "hd", "c.grf");
                 File.WriteAllText(a, "zzzz");
-                Run(cfg);
+                File.WriteAllText(c, "zzzz");
+                Assert.False(RunWithBackground(cfg, false).HasBackground);
                 Assert.Equal("zzzz", File.ReadAllText(a));
-                Assert.Contains("dl data/a.grf", Run(cfg, repair: true));
+                Assert.Equal("zzzz", File.ReadAllText(c));
+                Assert.True(RunWithBackground(cfg, true).HasBackground);
                 Assert.Equal("aaaa", File.ReadAllText(a));
+                Assert.Equal("cccc", File.ReadAllText(c));
             }
         }
 
@@ -209,8 +229,10 @@ namespace MelvaVia.Tests
                 up = new Updater(cfg, client);
                 up.RunAsync(false, _ => { }, CancellationToken.None).Wait();
                 Assert.True(up.HasBackground);
+                box.Write("_maj/data/hd/c.grf.part", "cc");
                 up.RunBackgroundAsync(_ => { }, CancellationToken.None).Wait();
                 Assert.False(File.Exists(hd));
+                Assert.False(Directory.Exists(Path.Combine(box.ClientDir, "_maj")));
             }
         }
 

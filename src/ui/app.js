@@ -24,12 +24,15 @@
       ssaa: 'Supersampling', vsync: 'Vertical sync', client_dir: 'Client folder', version: 'Launcher',
       ok: 'OK', cancel: 'Cancel', send: 'Send', pw_title: 'Password for {name}',
       sso_wait: 'Finish signing in with {provider} in your browser.', sso_code: 'Type the code shown in your browser:',
+      link_wait: 'Finish linking {provider} in your browser.', colon: ': ', lang_nofiles: 'files not installed',
+      dll_date: 'Game DLL of {date}', l_failed: 'Sign-in failed.',
       code_format: 'The code has 6 letters or digits.', code_reseau: 'No answer from the server, try again.',
       code_wrong: 'Wrong code, {n} tries left.', first_title: 'Choose the game language',
       hd_title: 'Which client?', hd_text: 'Standard client: {client} GB. The HD pack adds {extra} GB.', hd_basic: 'The basic client saves {basic} GB.',
       old_title: 'Old client', old_text: 'The old client in {dir} ({size} GB) is no longer needed. Delete it?',
       old_delete: 'Delete', old_keep: 'Keep', old_done: 'The old client was deleted.', old_fail: 'The old client could not be deleted entirely.',
-      in_title: 'Install DORRIRA', in_dir: 'Folder', in_pick: 'Choose…', in_free: 'Free on {drive}: {n} GB', in_need: 'Game: {n} GB',
+      old_refused: 'Nothing was deleted: this folder cannot be removed.',
+      in_title: 'Install DORRIRA', in_dir: 'Folder', in_pick: 'Choose…', in_free: '{n} GB free on {drive}', in_need: 'Game: {n} GB',
       in_extra: 'HD pack: {n} GB more', in_basic: 'Basic client: {n} GB less', in_hd: 'HD pack', in_basique: 'Basic client',
       in_shortcut: 'Desktop shortcut', in_install: 'Install', in_retry: 'Retry', in_protected_warn: 'This folder is protected by Windows.',
       in_suggest: 'Recommended for your computer.', links: 'Links',
@@ -48,7 +51,7 @@
       inst_done: 'Installed, with a desktop shortcut.', inst_done_noshortcut: 'Installed.', hd_ready: 'HD pack ready.',
       hd_removed: 'HD pack removed.', hd_error: 'The HD pack could not be updated.',
       in_err_write: 'This folder cannot be written to.', in_protected: 'Choose a folder outside Windows and Program Files.',
-      in_old_folder: 'Choose a folder outside the old client.', in_space_low: 'Not enough space on {drive}: {need} GB needed, {free} GB free.',
+      in_old_folder: 'Choose a folder outside the old client.', in_space_low: 'Not enough space on {drive} ({need} GB needed, {free} GB free).',
       in_err_net: 'The game size cannot be read: check your connection.',
       l_err: 'Sign-in failed ({text}).', l_err_session: 'Your session has ended: sign in again.', l_err_vide: 'Enter your account name and password.',
       l_err_identifiants: 'Wrong account name or password.', l_err_trop_essais: 'Too many tries: wait {s} s.',
@@ -77,12 +80,15 @@
       ssaa: 'Suréchantillonnage', vsync: 'Synchronisation verticale', client_dir: 'Dossier du client', version: 'Lanceur',
       ok: 'OK', cancel: 'Annuler', send: 'Envoyer', pw_title: 'Mot de passe de {name}',
       sso_wait: 'Terminez la connexion {provider} dans votre navigateur.', sso_code: 'Saisissez le code affiché dans le navigateur :',
+      link_wait: 'Terminez la liaison {provider} dans votre navigateur.', colon: ' : ', lang_nofiles: 'fichiers absents',
+      dll_date: 'DLL du jeu du {date}', l_failed: 'Échec de la connexion.',
       code_format: 'Le code a 6 lettres ou chiffres.', code_reseau: 'Pas de réponse du serveur, réessayez.',
       code_wrong: 'Code faux, encore {n} essais.', first_title: 'Choisissez la langue du jeu',
       hd_title: 'Quel client ?', hd_text: 'Client standard : {client} Go. Le pack HD ajoute {extra} Go.', hd_basic: 'Le client basique économise {basic} Go.',
       old_title: 'Ancien client', old_text: 'L\'ancien client dans {dir} ({size} Go) ne sert plus. Le supprimer ?',
       old_delete: 'Supprimer', old_keep: 'Garder', old_done: 'L\'ancien client est supprimé.', old_fail: 'L\'ancien client n\'a pas pu être supprimé entièrement.',
-      in_title: 'Installer DORRIRA', in_dir: 'Dossier', in_pick: 'Choisir…', in_free: 'Libre sur {drive} : {n} Go', in_need: 'Jeu : {n} Go',
+      old_refused: 'Rien n\'a été supprimé : ce dossier ne peut pas être retiré.',
+      in_title: 'Installer DORRIRA', in_dir: 'Dossier', in_pick: 'Choisir…', in_free: '{n} Go libres sur {drive}', in_need: 'Jeu : {n} Go',
       in_extra: 'Pack HD : {n} Go de plus', in_basic: 'Client basique : {n} Go de moins', in_hd: 'Pack HD', in_basique: 'Client basique',
       in_shortcut: 'Raccourci sur le bureau', in_install: 'Installer', in_retry: 'Réessayer', in_protected_warn: 'Ce dossier est protégé par Windows.',
       in_suggest: 'Conseillé pour votre ordinateur.', links: 'Liens',
@@ -101,7 +107,7 @@
       inst_done: 'Installé, avec un raccourci sur le bureau.', inst_done_noshortcut: 'Installé.', hd_ready: 'Pack HD prêt.',
       hd_removed: 'Pack HD retiré.', hd_error: 'Le pack HD n\'a pas pu être mis à jour.',
       in_err_write: 'Impossible d\'écrire dans ce dossier.', in_protected: 'Choisissez un dossier hors de Windows et de Program Files.',
-      in_old_folder: 'Choisissez un dossier hors de l\'ancien client.', in_space_low: 'Pas assez de place sur {drive} : {need} Go nécessaires, {free} Go libres.',
+      in_old_folder: 'Choisissez un dossier hors de l\'ancien client.', in_space_low: 'Pas assez de place sur {drive} ({need} Go nécessaires, {free} Go libres).',
       in_err_net: 'Impossible de lire la taille du jeu : vérifiez la connexion.',
       l_err: 'Échec de la connexion ({text}).', l_err_session: 'Votre session a pris fin : reconnectez-vous.', l_err_vide: 'Saisissez le nom de compte et le mot de passe.',
       l_err_identifiants: 'Nom de compte ou mot de passe incorrect.', l_err_trop_essais: 'Trop d\'essais : attendez {s} s.',
@@ -115,6 +121,10 @@
   var S = null;            // dernier état reçu
   var lang = 'en';
   var toastTimer = null;
+  var busy = false;        // une action de compte est en cours (busy on → off)
+  var linking = null;      // fournisseur dont la liaison vient d'être demandée
+  var shown = null;        // question (oldClient, hdAsk) affichée dans #dialog
+  var waiting = [];        // questions qui attendent la fermeture du dialogue précédent
   var $ = function (sel) { return document.querySelector(sel); };
   var all = function (sel) { return Array.prototype.slice.call(document.querySelectorAll(sel)); };
 
@@ -163,9 +173,9 @@
     + '<button type="submit" data-t="login_btn"></button>'
     + '<div class="sso"><button type="button" data-sso="steam" data-t="sso_steam"></button><button type="button" data-sso="discord" data-t="sso_discord"></button></div>'
     + '<p><a href="#" data-open="create" data-t="link_create"></a> · <a href="#" data-open="forgot" data-t="link_forgot"></a></p></form>'
-    + '<div id="me" hidden><h2 id="mename"></h2><p><span data-t="votes"></span> : <b id="votes"></b></p>'
+    + '<div id="me" hidden><h2 id="mename"></h2><p><span data-t="votes"></span><span data-t="colon"></span><b id="votes"></b></p>'
     + '<p class="provider" data-provider="steam"></p><p class="provider" data-provider="discord"></p>'
-    + '<label class="check"><input type="checkbox" data-set="askPassword"> <span data-t="ask_pw"></span></label>'
+    + '<label class="check" id="askpwbox"><input type="checkbox" data-set="askPassword"> <span data-t="ask_pw"></span></label>'
     + '<button data-cmd="logout" data-t="logout"></button><button id="logoutall" data-t="logout_all"></button></div>'
     + '<div id="savedbox"><h3 data-t="saved"></h3><ul id="saved"></ul><button data-cmd="addAccount" data-t="add_account"></button></div>'
     + '</section>'
@@ -177,7 +187,8 @@
     + '<div id="kindbox">' + choice('clientKind', 'set_kind', [['basique', 'kind_basique'], ['std', 'kind_std'], ['hd', 'kind_hd']])
     + check('packHd').replace('data-t="packHd"', 'data-t="kind_hd"') + '</div>'
     + check('ssoAllowed').replace('data-t="ssoAllowed"', 'data-t="set_sso"')
-    + '<p><small><span data-t="client_dir"></span> : <span id="clientdir"></span></small><br><small><span data-t="version"></span> <span id="version"></span></small></p>'
+    + '<p><small><span data-t="client_dir"></span><span data-t="colon"></span><span id="clientdir"></span></small><br><small><span data-t="version"></span> <span id="version"></span></small>'
+    + '<br><small id="dlldate"></small> <small id="webview"></small></p>'
     + '</div><div><h3 data-t="game_settings"></h3>'
     + check('ui.dialogue') + check('ui.chat') + check('ui.statut') + check('ui.pluie')
     + '<label class="field"><span data-t="dlg.police"></span><input data-set="dlg.police"></label>'
@@ -190,15 +201,17 @@
     + '</div></div></section>'
     + '</main>'
     + '<footer id="links"></footer>'
-    + '<div id="install"><h2 data-t="in_title"></h2>'
+    + '<div id="dialog" hidden><div class="box"></div></div>'
+    + '<div class="toast"></div>';
+  // L'écran d'installation suit la barre de la fenêtre (réduire, fermer, déplacer), qui reste visible.
+  $('#drag').insertAdjacentHTML('afterend', '<div id="install"><h2 data-t="in_title"></h2>'
+    + '<label class="field"><span data-t="set_lang"></span><select id="inlang"></select></label>'
     + '<label class="field"><span data-t="in_dir"></span><input id="indir"></label><button id="inpick" data-t="in_pick"></button>'
     + '<p id="ininfo"></p><p id="inwarn" class="msg"></p>'
     + '<label class="check"><input type="checkbox" id="inhd"> <span data-t="in_hd"></span></label>'
     + '<label class="check"><input type="checkbox" id="inbasique"> <span data-t="in_basique"></span></label>'
     + '<label class="check"><input type="checkbox" id="inshortcut" checked> <span data-t="in_shortcut"></span></label>'
-    + '<button id="ingo" class="big" data-t="in_install"></button><button id="inretry" data-t="in_retry" hidden></button></div>'
-    + '<div id="dialog" hidden><div class="box"></div></div>'
-    + '<div class="toast"></div>';
+    + '<button id="ingo" class="big" data-t="in_install"></button><button id="inretry" data-t="in_retry" hidden></button></div>');
 
   function translate() {
     document.documentElement.lang = lang;
@@ -218,11 +231,27 @@
 
   function dialog(html, onReady) {
     var d = $('#dialog');
+    // Une question remplacée revient quand ce dialogue se ferme.
+    if (shown) { waiting.unshift(shown); shown = null; }
     d.querySelector('.box').innerHTML = html;
     d.hidden = false;
     if (onReady) onReady(d.querySelector('.box'));
   }
-  function closeDialog() { $('#dialog').hidden = true; }
+  // Une question que Bridge ne pose qu'une fois : elle attend que le dialogue ouvert se ferme.
+  function ask(html, onReady) {
+    var q = { html: html, onReady: onReady };
+    if (!$('#dialog').hidden) { waiting.push(q); return; }
+    dialog(html, onReady);
+    shown = q;
+  }
+  function closeDialog() {
+    $('#dialog').hidden = true;
+    shown = null;
+    if (waiting.length) { var q = waiting.shift(); ask(q.html, q.onReady); }
+  }
+
+  // Les commandes de compte attendent la fin de l'action en cours.
+  function accountControls() { all('#account button, #account input').forEach(function (b) { b.disabled = busy; }); }
 
   function tab(name) {
     all('[data-tab]').forEach(function (b) { b.classList.toggle('on', b.getAttribute('data-tab') === name); });
@@ -242,9 +271,16 @@
     l.classList.add('is-ready');
     $('#version').textContent = s.version;
     $('#clientdir').textContent = s.clientDir;
-    $('#lang').innerHTML = ['en', 'fr', 'es', 'pt'].map(function (c) {
-      return '<option value="' + c + '"' + (c === s.lang ? ' selected' : '') + '>' + { en: 'English', fr: 'Français', es: 'Español', pt: 'Português' }[c] + '</option>';
+    $('#dlldate').textContent = t('dll_date', { date: s.dllDate });
+    $('#dlldate').hidden = !s.dllDate;
+    $('#webview').textContent = 'WebView2 ' + s.webview;
+    $('#webview').hidden = !s.webview;
+    var langs = ['en', 'fr', 'es', 'pt'].map(function (c) {
+      return '<option value="' + c + '"' + (c === s.lang ? ' selected' : '') + '>' + { en: 'English', fr: 'Français', es: 'Español', pt: 'Português' }[c]
+        + (s.langFiles && s.langFiles[c] === false ? ' (' + esc(t('lang_nofiles')) + ')' : '') + '</option>';
     }).join('');
+    $('#lang').innerHTML = langs;
+    $('#inlang').innerHTML = langs;
     var settings = s.settings || {};
     var values = { theme: s.theme, askPassword: s.account && s.account.askPassword, ssoAllowed: s.ssoAllowed, region: s.region,
       clientKind: s.hd ? s.hd.kind : 'std', packHd: s.hd && s.hd.on };
@@ -270,16 +306,18 @@
       $('#votes').textContent = a.votes == null ? '—' : a.votes;
       all('.provider').forEach(function (p) {
         var name = p.getAttribute('data-provider');
-        p.innerHTML = esc(t(name)) + ' : ' + esc(a[name] || t('none')) + ' <button data-' + (a[name] ? 'unlink' : 'link') + '="' + name + '">'
+        p.innerHTML = esc(t(name)) + esc(t('colon')) + esc(a[name] || t('none')) + ' <button data-' + (a[name] ? 'unlink' : 'link') + '="' + name + '">'
           + esc(t(a[name] ? 'unlink' : 'link')) + '</button>';
       });
+      $('#askpwbox').hidden = !a.saved;
     } else if (s.rememberedId && !$('#login [name=id]').value) $('#login [name=id]').value = s.rememberedId;
     $('#saved').innerHTML = (s.accounts || []).map(function (x) {
       return '<li class="' + (x.current ? 'current' : '') + '">' + esc(x.name) + ' <button data-switch="' + esc(x.name) + '">' + esc(t('switch'))
         + '</button> <button data-forget="' + esc(x.name) + '">✕</button></li>';
     }).join('');
     $('#savedbox').hidden = !s.loginEnabled;
-    all('#account button, #login input').forEach(function (b) { b.disabled = s.accountBusy; });
+    busy = !!s.accountBusy;
+    accountControls();
     $('#links').innerHTML = '<span data-t="links"></span> ' + (s.links || []).filter(function (k) { return k !== 'webview2'; }).map(function (k) {
       return '<a href="#" data-open="' + k + '">' + esc(t('link_' + k)) + '</a>';
     }).join(' · ');
@@ -319,13 +357,17 @@
       $('#news').innerHTML = (m.news || []).map(function (n) {
         return '<li><a href="#" data-url="' + esc(n.url) + '">' + esc(n.title) + '</a> <small>' + esc(n.date) + '</small></li>';
       }).join('') || '<li>' + esc(t('no_news')) + '</li>';
-      $('#server').textContent = m.server ? t('server') + ' : ' + t('server_' + m.server.state)
-        + (m.server.players != null ? ' · ' + t('players', { n: m.server.players }) : '') : '';
+      // Un état absent ou inconnu n'est pas montré.
+      var srv = m.server || {}, parts = [];
+      if (TEXT.en['server_' + srv.state]) parts.push(t('server_' + srv.state));
+      if (srv.players != null) parts.push(t('players', { n: srv.players }));
+      $('#server').textContent = parts.length ? t('server') + t('colon') + parts.join(' · ') : '';
     },
     login: function (m) {
-      if (m.ok) { closeDialog(); $('#loginmsg').textContent = ''; $('#login [name=pw]').value = ''; tab('home'); return; }
-      closeDialog();
-      $('#loginmsg').textContent = t('l_err_' + m.error, { s: m.retryIn });
+      // Ferme l'attente de connexion ou la demande de mot de passe, pas une question.
+      if (!shown) closeDialog();
+      if (m.ok) { $('#loginmsg').textContent = ''; $('#login [name=pw]').value = ''; tab('home'); return; }
+      $('#loginmsg').textContent = m.error ? t('l_err_' + m.error, { s: m.retryIn }) : t('l_failed');
       tab('account');
     },
     needLogin: function () { tab('account'); $('#loginmsg').textContent = t('need_login'); $('#login [name=id]').focus(); },
@@ -338,9 +380,21 @@
       });
     },
     playError: function (m) { toast('l_err_' + m.error, null, { s: m.retryIn }); },
-    busy: function (m) { $('.launcher').classList.toggle('busy', !!m.on); },
+    busy: function (m) {
+      busy = !!m.on;
+      $('.launcher').classList.toggle('busy', busy);
+      accountControls();
+      // L'attente d'une liaison (Bridge.Link) dure tant que l'action de compte.
+      if (busy && linking) {
+        var provider = linking;
+        dialog('<p>' + esc(t('link_wait', { provider: t(provider) })) + '</p><button id="linkcancel">' + esc(t('cancel')) + '</button>', function (box) {
+          box.querySelector('#linkcancel').onclick = function () { post({ cmd: 'ssoCancel' }); closeDialog(); };
+        });
+      } else if (!busy && !$('#dialog').hidden && $('#linkcancel')) closeDialog();
+      linking = null;
+    },
     ssoWait: function (m) {
-      dialog('<p>' + esc(t('sso_wait', { provider: m.provider })) + '</p><div id="codebox" hidden><p>' + esc(t('sso_code'))
+      dialog('<p>' + esc(t('sso_wait', { provider: t(m.provider) })) + '</p><div id="codebox" hidden><p>' + esc(t('sso_code'))
         + '</p><input id="code" maxlength="9"><button id="codego">' + esc(t('send')) + '</button></div><p id="codemsg" class="msg"></p>'
         + '<button id="ssocancel">' + esc(t('cancel')) + '</button>', function (box) {
         box.querySelector('#ssocancel').onclick = function () { post({ cmd: 'ssoCancel' }); closeDialog(); };
@@ -350,7 +404,9 @@
     ssoCode: function (m) {
       if ($('#dialog').hidden || !$('#codebox')) handlers.ssoWait({ provider: m.provider || '' });
       $('#codebox').hidden = false;
-      $('#codemsg').textContent = m.error === 'code' ? t('code_wrong', { n: m.triesLeft }) : m.error ? t('code_' + m.error) : '';
+      // -1 : le serveur n'a pas donné le nombre d'essais restants.
+      $('#codemsg').textContent = m.error === 'code' ? (m.triesLeft >= 0 ? t('code_wrong', { n: m.triesLeft }) : t('l_err_code'))
+        : m.error ? t('code_' + m.error) : '';
       if (!m.error) $('#code').focus();
     },
     installInfo: function (m) {
@@ -373,7 +429,7 @@
     installError: function (m) { $('#inwarn').textContent = t(m.key, m.vars); $('#install').classList.add('open'); },
     hdAsk: function (m) {
       var hd = m.hd || {};
-      dialog('<h2>' + esc(t('hd_title')) + '</h2><p>' + esc(t('hd_text', { client: hd.clientGo, extra: hd.extraGo }))
+      ask('<h2>' + esc(t('hd_title')) + '</h2><p>' + esc(t('hd_text', { client: hd.clientGo, extra: hd.extraGo }))
         + (hd.basicGo != null ? ' ' + esc(t('hd_basic', { basic: hd.basicGo })) : '') + '</p>'
         + ['basique', 'std', 'hd'].filter(function (k) { return k !== 'basique' || hd.basicGo != null; }).map(function (k) {
           return '<button data-kind="' + k + '"' + (k === 'hd' && hd.suggest ? ' class="big"' : '') + '>' + esc(t('kind_' + k)) + '</button>';
@@ -390,13 +446,13 @@
       h.querySelector('small').textContent = (m.detail || '');
     },
     oldClient: function (m) {
-      dialog('<h2>' + esc(t('old_title')) + '</h2><p>' + esc(t('old_text', { dir: m.dir, size: m.sizeGo })) + '</p><button id="olddel">'
+      ask('<h2>' + esc(t('old_title')) + '</h2><p>' + esc(t('old_text', { dir: m.dir, size: m.sizeGo })) + '</p><button id="olddel">'
         + esc(t('old_delete')) + '</button><button id="oldkeep">' + esc(t('old_keep')) + '</button>', function (box) {
         box.querySelector('#olddel').onclick = function () { closeDialog(); post({ cmd: 'oldClientDelete', dir: m.dir }); };
         box.querySelector('#oldkeep').onclick = function () { closeDialog(); post({ cmd: 'oldClientKeep' }); };
       });
     },
-    oldClientDone: function (m) { toast(m.ok ? 'old_done' : 'old_fail'); }
+    oldClientDone: function (m) { toast(m.ok ? 'old_done' : m.refused ? 'old_refused' : 'old_fail'); }
   };
 
   if (window.chrome && window.chrome.webview) {
@@ -417,7 +473,7 @@
     else if (d.open) post({ cmd: 'open', key: d.open });
     else if (d.url) post({ cmd: 'open', url: d.url });
     else if (d.sso) post({ cmd: 'sso', provider: d.sso, remember: $('#login [name=remember]').checked });
-    else if (d.link) post({ cmd: 'link', provider: d.link });
+    else if (d.link) { linking = d.link; post({ cmd: 'link', provider: d.link }); }
     else if (d.unlink) post({ cmd: 'unlink', provider: d.unlink });
     else if (d['switch']) post({ cmd: 'switchAccount', name: d['switch'] });
     else if (d.forget) post({ cmd: 'forget', name: d.forget });
@@ -430,8 +486,12 @@
 
   document.addEventListener('change', function (e) {
     var el = e.target;
-    if (el.id === 'lang') { post({ cmd: 'lang', code: el.value }); return; }
-    if (el.id === 'inhd') el.dataset.touched = '1';
+    if (el.id === 'lang' || el.id === 'inlang') { post({ cmd: 'lang', code: el.value }); return; }
+    // Pack HD et client basique s'excluent : Bridge garderait le HD sans rien dire.
+    if (el.id === 'inhd' || el.id === 'inbasique') {
+      $('#inhd').dataset.touched = '1';
+      if (el.checked) $(el.id === 'inhd' ? '#inbasique' : '#inhd').checked = false;
+    }
     var key = el.getAttribute('data-set');
     if (!key) return;
     var value = el.type === 'checkbox' ? el.checked : el.type === 'number' ? parseInt(el.value, 10) : el.value;

@@ -767,7 +767,7 @@ namespace MelvaVia
                 args.Add("--dossier=" + installDir.TrimEnd('\\'));
             }
             Process.Start(new ProcessStartInfo(Application.ExecutablePath,
-                string.Join(" ", args.ConvertAll(a => "\"" + a + "\""))) { UseShellExecute = false });
+                string.Join(" ", args.ConvertAll(Program.Quote))) { UseShellExecute = false });
             form.Close();
         }
 

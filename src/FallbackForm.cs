@@ -68,12 +68,15 @@ namespace MelvaVia
 
         private void ChangeLanguage(string code)
         {
+            // Putting the list back on the language in force below calls this again.
+            if (code == lang) return;
             // lang changes only after SetLanguage succeeds, so messages stay in the old language
             // on failure.
             try { client.SetLanguage(code); lang = code; cfg.Prefs.Set("lanceur", "langue_choisie", "1"); cfg.Prefs.Save(); status.Text = ""; }
             catch (ClientRunningException) { status.Text = Lang.Text("running", lang); }
             catch (Exception ex) { status.Text = Lang.Text("error", lang) + ex.Message; }
             Retranslate();
+            langBox.SelectedIndex = Math.Max(0, Array.IndexOf(Lang.Codes, lang));
         }
 
         private void Play()

@@ -231,7 +231,7 @@ public sealed class MainForm : Form
                     // Each argument is wrapped in quotes, so a path containing spaces stays a
                     // single argument.
                     Process.Start(new ProcessStartInfo(Application.ExecutablePath,
-                        string.Join(" ", rearg.ConvertAll(a => "\"" + a + "\""))) { UseShellExecute = false });
+                        string.Join(" ", rearg.ConvertAll(Program.Quote))) { UseShellExecute = false });
                     Close();
                 }));
             }

@@ -206,7 +206,7 @@ namespace MelvaVia
                     // The replaced exe is restarted with the same arguments, and its exit code is
                     // passed back to whoever called this one.
                     Process relay = Process.Start(new ProcessStartInfo(Application.ExecutablePath,
-                        string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
+                        string.Join(" ", Array.ConvertAll(args, Quote)))
                     { UseShellExecute = false, WorkingDirectory = exeDir });
                     relay.WaitForExit();
                     return relay.ExitCode;
@@ -225,8 +225,9 @@ namespace MelvaVia
                 + cfg.ClientDir.ToLowerInvariant().GetHashCode().ToString("x8"), out bool owner))
             {
                 // A relaunch after an update waits up to 15 s for the previous instance to release
-                // the mutex.
-                if (!owner && opts.AfterUpdate) owner = mutex.WaitOne(15000);   // relais de mise à jour
+                // the mutex; one that exited without releasing it leaves it abandoned, and ours.
+                if (!owner && opts.AfterUpdate)   // relais de mise à jour
+                    try { owner = mutex.WaitOne(15000); } catch (AbandonedMutexException) { owner = true; }
                 if (!owner)
                 {
                     IntPtr hwnd = IntPtr.Zero;
@@ -251,8 +252,17 @@ namespace MelvaVia
                 // Without the WebView2 runtime, or with --simple, the basic form is used instead.
                 if (wv == null || opts.Simple) Application.Run(new FallbackForm(cfg, client, opts));
                 else Application.Run(new MainForm(cfg, client, wv, opts));
+                mutex.ReleaseMutex();
             }
             return 0;
+        }
+        /// <summary>
+        /// Quotes one argument for a command line; its trailing backslashes are doubled so that
+        /// they do not escape the closing quote.
+        /// </summary>
+        internal static string Quote(string a)
+        {
+            return "\"" + a + new string('\\', a.Length - a.TrimEnd('\\').Length) + "\"";
         }
         /// <summary>--start : reconnexion au dernier compte et lancement, sans interface.</summary>
         static bool LaunchRemembered(Config cfg, Client client)

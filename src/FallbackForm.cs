@@ -25,7 +25,7 @@ namespace MelvaVia
             // Without a valid language in dorrira.ini, the Windows language is used.
             lang = client.GetLanguage() ?? Lang.FromWindows();
 
-            Text = "Lanceur DORRIRA";
+            Text = Program.WindowTitle;
             FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(420, 280);

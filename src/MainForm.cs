@@ -34,7 +34,7 @@ public sealed class MainForm : Form
         this.cfg = cfg;
         this.opts = opts;
         this.bridge = new Bridge(this, cfg, client, webviewVersion);
-        Text = "Lanceur DORRIRA";
+        Text = Program.WindowTitle;
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterScreen;
         AutoScaleMode = AutoScaleMode.None;
@@ -191,7 +191,7 @@ public sealed class MainForm : Form
         catch (Exception ex)
         {
             Log.Write("WebView2 : " + ex);
-            MessageBox.Show(this, ex.Message, "Lanceur DORRIRA", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(this, ex.Message, Program.WindowTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             Close();
             return;
         }

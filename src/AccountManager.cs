@@ -123,10 +123,10 @@ namespace MelvaVia
         // Si un lien d'à peine une connexion existe déjà (la connexion vient d'avoir lieu), on le redonne sans rappeler l'accueil
         public async Task<(string, AuthResult)> LaunchToken(string password)
         {
-            if (!Enabled || Name == null) return ((string)null, AuthResult.Fail("session"));
+            if (!Enabled || Name == null) return (null, AuthResult.Fail("session"));
             // A name must be 1 to 23 letters, digits, underscores, dots, at signs or hyphens
             // before it goes into a launch request.
-            if (!NameFormat.IsMatch(Name)) return ((string)null, AuthResult.Fail("nom"));
+            if (!NameFormat.IsMatch(Name)) return (null, AuthResult.Fail("nom"));
             if (password != null)
             {
                 // With a password, a full sign-in is done without remembering, and the store is
@@ -147,7 +147,7 @@ namespace MelvaVia
             launchToken = null;
             Store.Reload();                          // un autre lanceur a pu changer de session entre-temps
             string session = CurrentSession;
-            if (AskPassword || session == null) return ((string)null, AuthResult.Fail("needPassword"));
+            if (AskPassword || session == null) return (null, AuthResult.Fail("needPassword"));
             bool saved = Saved != null;
             AuthResult r = await auth.Session(session).ConfigureAwait(false);
             // Retrying with a newer stored session only applies to saved accounts. A memory-only
@@ -172,7 +172,7 @@ namespace MelvaVia
             // Network and unreadable-reply errors keep the account. Any other failure forgets it,
             // which also clears the state when it is the displayed account.
             if (r.Error != "reseau" && r.Error != "reponse") Forget(Name);
-            return ((string)null, r);
+            return (null, r);
         }
 
         // S'il existe une session rangée plus récente que celle qu'on a utilisée : un autre launcher vient de s'y connecter

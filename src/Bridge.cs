@@ -372,7 +372,7 @@ namespace MelvaVia
                 // The server wants the password again; the page asks for it and sends play with
                 // it.
                 if (r.Error == "needPassword") { Post(new Dictionary<string, object> { ["type"] = "needPassword", ["name"] = name }); return; }
-                Log.Write($"Jouer : pas de jeton pour {name} ({r.Error ?? "reponse"}, HTTP {r.Status}), jeu non lanc" + "\u00e9");
+                Log.Write($"Jouer : pas de jeton pour {name} ({r.Error ?? "reponse"}, HTTP {r.Status}), jeu non lancé");
                 // retryIn tells the page when a retry makes sense.
                 Post(new Dictionary<string, object> { ["type"] = "playError", ["error"] = r.Error ?? "reponse", ["retryIn"] = r.RetryIn });
             });

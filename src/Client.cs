@@ -126,9 +126,9 @@ namespace MelvaVia
         }
 
         // ------------------------------------------------------ settings
-        public static System.Drawing.Size ScreenSize
+        public static Size ScreenSize
         {
-            get { return System.Windows.Forms.Screen.PrimaryScreen.Bounds.Size; }
+            get { return Screen.PrimaryScreen.Bounds.Size; }
         }
 
         private bool PackActive { get { return File.Exists(P(PackDlls[0])) && File.Exists(P(PackDlls[1])); } }
@@ -332,7 +332,7 @@ namespace MelvaVia
                 string s = Convert.ToString(value);
                 // Font size is clamped to 10..18, e.g. 25 gives 18 and 4 gives 10.
                 if (key == "dlg.taille") s = Math.Max(10, Math.Min(18, Convert.ToInt32(value))).ToString();
-                else if (!System.Text.RegularExpressions.Regex.IsMatch(s, @"^[A-Za-z0-9 ]{1,40}$")) throw new ArgumentException("police");
+                else if (!Regex.IsMatch(s, @"^[A-Za-z0-9 ]{1,40}$")) throw new ArgumentException("police");
                 var ini = new IniDoc(P("dorrira.ini")); ini.Set("dialogue", key == "dlg.police" ? "police" : "taille", s); ini.Save();
             }
             else if (key == "quality")
@@ -349,7 +349,7 @@ namespace MelvaVia
             {
                 // Width and height must each be 3 or 4 digits; OLD_ values are set to the same
                 // size.
-                var m = System.Text.RegularExpressions.Regex.Match(Convert.ToString(value), @"^(\d{3,4})x(\d{3,4})$");
+                var m = Regex.Match(Convert.ToString(value), @"^(\d{3,4})x(\d{3,4})$");
                 if (!m.Success) throw new ArgumentException("résolution");
                 WriteOptionInfo(new Dictionary<string, int> { { "WIDTH", int.Parse(m.Groups[1].Value) }, { "HEIGHT", int.Parse(m.Groups[2].Value) }, { "OLD_WIDTH", int.Parse(m.Groups[1].Value) }, { "OLD_HEIGHT", int.Parse(m.Groups[2].Value) } }, true);
             }

@@ -180,7 +180,7 @@ public sealed class MainForm : Form
                 env = await CoreWebView2Environment.CreateAsync(null, dataDir, options);
                 await web.EnsureCoreWebView2Async(env);
             }
-            catch (System.Runtime.InteropServices.COMException ex)
+            catch (COMException ex)
                 when (ex.HResult == unchecked((int)0x8007139F)) // ERROR_INVALID_STATE : profil déjà ouvert
             {
                 Log.Write("WebView2 : profil déjà ouvert par un autre lanceur, second profil");

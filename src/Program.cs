@@ -282,7 +282,7 @@ namespace MelvaVia
             }
             // With accounts enabled but no current account, the launcher window is opened instead.
             if (accounts.Store.Current == null) return false;
-            System.Threading.Tasks.Task<string> resume = System.Threading.Tasks.Task.Run(async () =>
+            Task<string> resume = Task.Run(async () =>
                 (await accounts.Resume(accounts.Store.Current)).Ok ? (await accounts.LaunchToken(null)).Item1 : null);
             // Wait blocks this thread for up to 20 s; a timeout or a failed resume opens the
             // launcher.

@@ -1075,8 +1075,7 @@ namespace MelvaVia
             // suggestion.
             try { free = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(client.Dir))).AvailableFreeSpace; }
             catch (Exception) { }
-            // Height of the screen in pixels.
-            bool ecran = Client.ScreenSize.Height >= 1440;
+            bool tallScreen = Client.ScreenSize.Height >= 1440;
             return new Dictionary<string, object>
             {
                 ["on"] = cfg.Prefs.Get("affichage", "pack_hd", "") == "1",
@@ -1088,7 +1087,7 @@ namespace MelvaVia
                 ["extraGo"] = Math.Round(hdInfo.ExtraSize / 1e9, 1),
                 // Le pack n'est suggéré qu'avec un écran d'au moins 1440 pixels de haut et
                 // assez de place libre connue sur le disque.
-                ["suggest"] = ecran && free >= hdInfo.ExtraSize + (long)2 * 1024 * 1024 * 1024,
+                ["suggest"] = tallScreen && free >= hdInfo.ExtraSize + (long)2 * 1024 * 1024 * 1024,
             };
         }
 

@@ -303,8 +303,7 @@ namespace MelvaVia
             s["fullscreen"] = opt.TryGetValue("ISFULLSCREENMODE", out full) && full != 0;
 
             var conf = new IniDoc(P("dgVoodoo.conf"));
-            // Same test as PackActive: both pack DLLs must sit in the client folder.
-            s["pack"] = File.Exists(P(PackDlls[0])) && File.Exists(P(PackDlls[1]));
+            s["pack"] = PackActive;
             s["reshade"] = File.Exists(P(ReshadeDll));
             s["aa"] = conf.Get("DirectX", "Antialiasing", "appdriven");
             s["ssaa"] = string.Equals(conf.Get("DirectX", "Resolution", ""), "2x", StringComparison.OrdinalIgnoreCase);

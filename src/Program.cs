@@ -137,7 +137,7 @@ namespace MelvaVia
             // A second cleanup 8 s later catches files that were still locked during the first
             // one.
             Task.Delay(8000).ContinueWith(_ => Updater.CleanLeftovers(exeDir));
-            Config cfg = new Config(Path.GetDirectoryName(Application.ExecutablePath), opts.Client);
+            Config cfg = new Config(exeDir, opts.Client);
             Client client = new Client(cfg);
             Log.Write("Démarrage " + Bridge.Version + " : client " + cfg.ClientDir + ", exe " + cfg.ClientExe);
             try { Updater.Recover(cfg.ClientDir, () => client.IsRunning()); }
